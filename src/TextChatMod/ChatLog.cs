@@ -99,7 +99,7 @@ namespace TextChatMod
             }
             catch (Exception ex)
             {
-                TextChatPlugin.Log!.LogWarning($"Failed to find player color for {playerName}: {ex.Message}");
+                TextChatPlugin.Log.LogWarning($"Failed to find player color for {playerName}: {ex.Message}");
             }
             return Color.white;
         }

@@ -74,18 +74,18 @@ namespace TextChatMod
             Character? senderCharacter = FindCharacter(senderPlayer);
             if (senderCharacter == null)
             {
-                TextChatPlugin.Log!.LogWarning($"[ChatMod] Could not find Character for UserId '{senderUserId}'");
+                TextChatPlugin.Log.LogWarning($"[ChatMod] Could not find Character for UserId '{senderUserId}'");
             }
             else
             {
                 if (ChatConfig.HideMutedPlayerMessages.Value
                     && Muting.IgnoredPlayers.Contains(senderCharacter.photonView.Owner))
                 {
-                    TextChatPlugin.Log!.LogInfo($"[ChatMod] Ignoring message from '{senderNick}' (UserId: {senderUserId}) due to being muted");
+                    TextChatPlugin.Log.LogInfo($"[ChatMod] Ignoring message from '{senderNick}' (UserId: {senderUserId}) due to being muted");
                     return;
                 }
 
-                TextChatPlugin.Log!.LogInfo($"[ChatMod] Received message from '{senderNick}' (UserId: {senderUserId}), message={msg}");
+                TextChatPlugin.Log.LogInfo($"[ChatMod] Received message from '{senderNick}' (UserId: {senderUserId}), message={msg}");
             }
 
             // hide the chat if sender is unconscious (and not the local player and not dead)
@@ -94,7 +94,7 @@ namespace TextChatMod
                 && !(senderCharacter?.data?.dead ?? true)
                 && senderCharacter != localCharacter)
             {
-                TextChatPlugin.Log!.LogInfo($"[ChatMod] Hiding unconscious message from '{senderNick}'");
+                TextChatPlugin.Log.LogInfo($"[ChatMod] Hiding unconscious message from '{senderNick}'");
                 return;
             }
 
@@ -111,11 +111,11 @@ namespace TextChatMod
                         Vector3 listenerPos = ProximityFilter.GetListenerPosition(localCharacter);
                         Vector3 senderPos = ProximityFilter.GetCharacterPosition(senderCharacter);
                         float distance = Vector3.Distance(listenerPos, senderPos);
-                        TextChatPlugin.Log!.LogInfo($"[ChatMod] Distance to '{senderNick}': {distance} (limit {ChatConfig.ChatCutDistance.Value}, sender->self ({senderPos.x},{senderPos.y},{senderPos.z})->({listenerPos.x},{listenerPos.y},{listenerPos.z}))");
+                        TextChatPlugin.Log.LogInfo($"[ChatMod] Distance to '{senderNick}': {distance} (limit {ChatConfig.ChatCutDistance.Value}, sender->self ({senderPos.x},{senderPos.y},{senderPos.z})->({listenerPos.x},{listenerPos.y},{listenerPos.z}))");
 
                         if (Distortion.IsLikelyOutOfBounds(distance, listenerPos.z, senderPos.z))
                         {
-                            TextChatPlugin.Log!.LogInfo($"[ChatMod] Displaying message from '{senderNick}' due to possible out of bounds");
+                            TextChatPlugin.Log.LogInfo($"[ChatMod] Displaying message from '{senderNick}' due to possible out of bounds");
                             // A distance of zero makes the message show as if the sender were
                             // standing next to the listener.
                             distance = 0f;
@@ -128,7 +128,7 @@ namespace TextChatMod
                             // 300 away is distorted, and one 80 away is shown as sent.
                             if (distance > ChatConfig.ChatCutDistance.Value)
                             {
-                                TextChatPlugin.Log!.LogInfo($"[ChatMod] Hiding message from '{senderNick}' due to distance");
+                                TextChatPlugin.Log.LogInfo($"[ChatMod] Hiding message from '{senderNick}' due to distance");
                                 return;
                             }
                             else if (distance > ChatConfig.ChatFadeDistance.Value)
@@ -144,10 +144,10 @@ namespace TextChatMod
                                 // message is shown with the sender kept anonymous.
                                 if (effectiveDistortion == 1f)
                                 {
-                                    TextChatPlugin.Log!.LogInfo($"[ChatMod] Hiding message from '{senderNick}' due to complete distortion");
+                                    TextChatPlugin.Log.LogInfo($"[ChatMod] Hiding message from '{senderNick}' due to complete distortion");
                                     return;
                                 }
-                                TextChatPlugin.Log!.LogInfo($"[ChatMod] Distorting message from '{senderNick}' due to distance (distort ratio: {distortRatio})");
+                                TextChatPlugin.Log.LogInfo($"[ChatMod] Distorting message from '{senderNick}' due to distance (distort ratio: {distortRatio})");
 
                                 if (effectiveDistortion > 0.95f)
                                 {
@@ -164,12 +164,12 @@ namespace TextChatMod
             {
                 // After an error, the line is still shown with whatever text, name and opacity had
                 // been reached.
-                TextChatPlugin.Log!.LogWarning($"[ChatMod] Error filtering chat message: {ex}");
+                TextChatPlugin.Log.LogWarning($"[ChatMod] Error filtering chat message: {ex}");
             }
 
             // An anonymous line is passed with no sender, so its color comes from the name lookup
             // instead of the sender's customization.
-            ChatLog.Display(senderNick, msg, isAnonymous ? null! : senderCharacter!);
+            ChatLog.Display(senderNick, msg, isAnonymous ? null : senderCharacter);
 
             // Only genuine incoming chat makes a sound - system messages and commands go through
             // ChatLog.Display directly and stay silent.
