@@ -118,7 +118,7 @@ namespace TextChatMod
 
         private static System.Collections.IEnumerator CustomTimeoutRoutine(PlayerConnectionLog instance)
         {
-            yield return new UnityEngine.WaitForSeconds(ChatConfig.MessageTimeout.Value);
+            yield return new WaitForSeconds(ChatConfig.MessageTimeout.Value);
             // This removes whatever line is first when the wait ends, which may not be the line
             // whose arrival started the routine.
             ChatLog.RemoveFirstMessage(instance);

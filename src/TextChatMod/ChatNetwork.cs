@@ -119,15 +119,15 @@ namespace TextChatMod
         {
             while (!PhotonNetwork.InRoom)
             {
-                yield return new UnityEngine.WaitForSeconds(0.5f);
+                yield return new WaitForSeconds(0.5f);
             }
-            yield return new UnityEngine.WaitForSeconds(1f);
+            yield return new WaitForSeconds(1f);
             SendModPing();
         }
 
         private static IEnumerator WaitAndSendPing()
         {
-            yield return new UnityEngine.WaitForSeconds(1f);
+            yield return new WaitForSeconds(1f);
             SendModPing();
         }
 
@@ -154,7 +154,7 @@ namespace TextChatMod
             // The pong goes only to the actor that sent the ping.
             var options = new RaiseEventOptions { TargetActors = new int[] { targetActor } };
             PhotonNetwork.RaiseEvent(ModPongEvent, ModInfoPayload(), options, SendOptions.SendReliable);
-            TextChatPlugin.Log.LogInfo($"[StupidChat] Sent mod detection pong response");
+            TextChatPlugin.Log.LogInfo("[StupidChat] Sent mod detection pong response");
         }
 
         // The sender's nickname, user id and mod version, sent with both ping and pong.
@@ -262,7 +262,7 @@ namespace TextChatMod
     /// <summary>
     /// Forget everyone silently on leaving a game - no system message.
     /// </summary>
-    [HarmonyLib.HarmonyPatch(typeof(Photon.Pun.PhotonNetwork), nameof(Photon.Pun.PhotonNetwork.Disconnect))]
+    [HarmonyLib.HarmonyPatch(typeof(PhotonNetwork), nameof(PhotonNetwork.Disconnect))]
     internal static class PhotonNetwork_Disconnect_Patch
     {
         /// <summary>
